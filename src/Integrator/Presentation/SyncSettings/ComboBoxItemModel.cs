@@ -1,0 +1,17 @@
+namespace Integrator.Presentation.SyncSettings
+{
+    /// <summary>
+    /// Value and display name pair for a combo box entry; it cannot be changed after construction.
+    /// </summary>
+    public class ComboBoxItemModel
+    {
+        public int Value { get; }
+        public string Name { get; }
+
+        public ComboBoxItemModel(int value, string name)
+        {
+            Value = value;
+            Name = name;
+        }
+    }
+}

@@ -1,0 +1,54 @@
+using System.Text.RegularExpressions;
+using System;
+using Integrator.Services.Exchange.ShtrihM.Common;
+
+namespace Integrator.Services.Exchange.ShtrihM.Models.Common
+{
+    public class ProcessingInstrResult
+    {
+        public string DateTime { get; set; }
+        public string FileId { get; set; }
+        public string ProcessingResultCode { get; set; }
+
+        /// <summary>
+        /// Возвращает true, если это валидное описание процедуры обработки флаг-файлов (стоит внутри квадратных скобок на первой строчке флаг-файла).
+        /// </summary>
+        /// <param name="firstLine">Первая строчка флаг-файла</param>
+        /// <param name="context">Этот параметр для случая неподготовленного флаг-файла, для обработки ошибки</param>
+        /// <returns></returns>
+        public static bool IsOk(string firstLine, IGlobalContext context)
+        {
+            // The anchors require the whole line to start with '[' and end with ']'. An empty line
+            // passes only when low validation is off and the exchange folder holds no flag files.
+            return Regex.IsMatch(firstLine, @"^\[(.*?)]$")
+                        || (!context.NeedLowFlagFileValidation && firstLine == string.Empty && context.GetCountOfFileInFolder(Settings.InExchDir, Settings.FlagFileExtension) == 0);
+        }
+
+        public static ProcessingInstrResult Create(string firstLine, IGlobalContext context)
+        {
+            ProcessingInstrResult ret = new ProcessingInstrResult();
+
+            if (IsOk(firstLine, context))
+            {
+                // In this case all three properties stay null.
+                if (string.Empty.Equals(firstLine)) // только в случае пустого флаг-файла
+                    return ret;
+
+                // Split keeps the opening brackets: "[a][b][c]" gives "[a", "[b", "[c" and a
+                // trailing empty part.
+                var parStrs = firstLine.Split(']');
+
+                ret.DateTime = parStrs[0];
+                ret.FileId = parStrs[1];
+                ret.ProcessingResultCode = parStrs[2];
+
+                return ret;
+            }
+            else
+            {
+                // The caller gets an ArgumentException here, not FlagFileFormatViolationException.
+                throw new ArgumentException("Isn't valid for " + firstLine);
+            }
+        }
+    }
+}

@@ -1,0 +1,4 @@
+using System.Resources;
+using System.Runtime.CompilerServices;
+
+[assembly: NeutralResourcesLanguageAttribute("ru-RU")]
