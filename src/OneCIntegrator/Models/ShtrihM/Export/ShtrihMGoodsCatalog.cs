@@ -80,6 +80,15 @@ namespace OneCIntegrator.Models.ShtrihM.Export {
         }
     }
 
+    public class ShtrihMProductUnit {
+        public string Code { get; set; }
+        public string Barcode { get; set; }
+        public string Name { get; set; }
+        public string NameForPrinting { get; set; }
+        public decimal Price { get; set; }
+        public decimal Quantity { get; set; }
+    }
+
     public class ShtrihMProductGroup {
         public string Code { get; set; }
         public string Name { get; set; }

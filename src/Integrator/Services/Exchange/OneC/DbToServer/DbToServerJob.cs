@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using Integrator.Extensions;
 using Integrator.Services.Integrator;
 using Integrator.Settings;
 using Integrator.Storage;

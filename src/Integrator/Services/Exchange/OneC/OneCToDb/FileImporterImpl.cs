@@ -7,7 +7,6 @@ using Integrator.Utils;
 using NLog;
 using Integrator.Services.Exchange.OneC.Models.Export;
 using Integrator.Services.Exchange.OneC.Models.Import;
-using Shell.Shared;
 using System.Text;
 
 namespace Integrator.Services.Exchange.OneC.OneCToDb

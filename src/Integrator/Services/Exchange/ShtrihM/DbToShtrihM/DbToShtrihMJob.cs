@@ -1,4 +1,3 @@
-using Integrator.Core;
 using Integrator.Services.Exchange.ShtrihM.Models.Import;
 using Integrator.Settings;
 using Integrator.Storage;

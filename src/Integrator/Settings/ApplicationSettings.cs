@@ -1,0 +1,7 @@
+namespace Integrator.Settings
+{
+    public class ApplicationSettings
+    {
+        public string ApiUrl { get; set; } = "http://localhost:5000/";
+    }
+}

@@ -1,0 +1,21 @@
+using System;
+using SQLite;
+
+namespace Integrator.Storage
+{
+    public class OneCImport
+    {
+        [PrimaryKey, AutoIncrement]
+        public int Id { get; set; }
+
+        public Guid Guid { get; set; }
+
+        public DateTime CreatedAt { get; set; }
+
+        public string Data { get; set; }
+
+        public bool IsSent { get; set; }
+
+        public DateTime? SentAt { get; set; }
+    }
+}

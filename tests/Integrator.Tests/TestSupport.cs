@@ -1,0 +1,50 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Threading.Tasks;
+using Integrator.Services.Exchange;
+
+namespace Integrator.Tests
+{
+    /// <summary>
+    /// A temp folder with a Storage in it, and a way to run a job until its first pass shows.
+    /// </summary>
+    public sealed class TestFolder : IDisposable
+    {
+        public string Path { get; } = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "integrator-tests", Guid.NewGuid().ToString("N"));
+
+        private Storage.Storage _storage;
+
+        public TestFolder()
+        {
+            Directory.CreateDirectory(Path);
+        }
+
+        public Storage.Storage Storage => _storage ??= Integrator.Storage.Storage.OpenAt(File("data.db"));
+
+        public string File(string name) => System.IO.Path.Combine(Path, name);
+
+        public void Dispose()
+        {
+            _storage?.Dispose();
+            Directory.Delete(Path, true);
+        }
+
+        /// <summary>
+        /// Starts the job, waits until the condition holds (or 20 s pass), then stops it and awaits
+        /// Stop(). Returns the lines the job logged, errors marked with "!".
+        /// </summary>
+        public static async Task<List<string>> RunUntil(IJob job, Func<bool> condition)
+        {
+            var log = new List<string>();
+            job.LogNormal += m => { lock (log) log.Add(m); };
+            job.LogError += m => { lock (log) log.Add("!" + m); };
+            job.Start();
+            var deadline = DateTime.UtcNow.AddSeconds(20);
+            while (!condition() && DateTime.UtcNow < deadline)
+                await Task.Delay(50);
+            await job.Stop();
+            lock (log) return new List<string>(log);
+        }
+    }
+}
