@@ -1,7 +1,6 @@
 using System;
 using System.Threading.Tasks;
 using System.Windows.Input;
-using Integrator.Exceptions;
 using Integrator.Infrastructure;
 using Integrator.Services.Integrator;
 using Integrator.Settings;

@@ -151,7 +151,7 @@ namespace Integrator.Services.Exchange.ShtrihM.ShtrihMToDb
 			using (var errorLog = new ErrorLog(importFilePath, ReportEncoding))
 			{
 				writer.NewLine = "\r\n";
-				var parser = new App.GoodsUploading.Exchange.ShtrihM.FileImportParser();
+				var parser = new global::App.GoodsUploading.Exchange.ShtrihM.FileImportParser();
 				var data = parser.Process(reader, errorLog);
 
 				//Перед сохранением устройству невозможно отдавать данные	
