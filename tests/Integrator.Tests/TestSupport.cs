@@ -1,19 +1,27 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Threading.Tasks;
 using Integrator.Services.Exchange;
+using Integrator.Settings;
+using Microsoft.AspNetCore.Builder;
 
 namespace Integrator.Tests
 {
     /// <summary>
-    /// A temp folder with a Storage in it, and a way to run a job until its first pass shows.
+    /// A temp folder with a Storage in it and, on demand, the stand-in server on a free loopback
+    /// port with its data in "server"; and a way to run a job until its first pass shows.
     /// </summary>
     public sealed class TestFolder : IDisposable
     {
         public string Path { get; } = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "integrator-tests", Guid.NewGuid().ToString("N"));
 
+        public const string ApiKey = "test-key";
+        public const int AccountId = 42;
+
         private Storage.Storage _storage;
+        private WebApplication _server;
 
         public TestFolder()
         {
@@ -24,8 +32,24 @@ namespace Integrator.Tests
 
         public string File(string name) => System.IO.Path.Combine(Path, name);
 
+        public string ServerData => File("server");
+
+        public ApplicationSettings AppSettings { get; private set; }
+
+        public LoginSettings Login { get; } = new LoginSettings(AccountId, ApiKey);
+
+        public async Task StartServer()
+        {
+            Directory.CreateDirectory(ServerData);
+            System.IO.File.WriteAllText(System.IO.Path.Combine(ServerData, "keys.txt"), ApiKey + ";" + AccountId);
+            _server = IntegrationServer.StubServer.Create(new[] { "--urls", "http://127.0.0.1:0", "--data", ServerData });
+            await _server.StartAsync();
+            AppSettings = new ApplicationSettings { ApiUrl = _server.Urls.First() + "/" };
+        }
+
         public void Dispose()
         {
+            _server?.DisposeAsync().AsTask().GetAwaiter().GetResult();
             _storage?.Dispose();
             Directory.Delete(Path, true);
         }
