@@ -42,7 +42,7 @@ namespace Integrator.Tests
             using var folder = new TestFolder();
             File.WriteAllText(folder.File("goods.xml"), GoodsXml);
 
-            await TestFolder.RunUntil(CreateJob(folder), () => File.ReadAllText(folder.File("goods.xml")).Contains("Processed="));
+            await TestFolder.RunUntil(CreateJob(folder), _ => File.ReadAllText(folder.File("goods.xml")).Contains("Processed="));
 
             var row = Assert.Single(folder.Storage.Db.Table<OneCExport>().ToList());
             Assert.False(row.IsSent);
@@ -61,11 +61,25 @@ namespace Integrator.Tests
             var broken = GoodsXml.Substring(0, GoodsXml.IndexOf("<Goods>"));
             File.WriteAllText(folder.File("goods"), broken);
 
-            await TestFolder.RunUntil(CreateJob(folder), () => File.Exists(folder.File("_goods.err")) && !IsLocked(folder.File("_goods.err")));
+            await TestFolder.RunUntil(CreateJob(folder), _ => File.Exists(folder.File("_goods.err")) && !IsLocked(folder.File("_goods.err")));
 
             Assert.Empty(folder.Storage.Db.Table<OneCExport>().ToList());
             Assert.Contains("Нарушена структура xml-документа", File.ReadAllText(folder.File("_goods.err")));
             Assert.Equal(broken, File.ReadAllText(folder.File("goods")));
+        }
+
+        [Fact]
+        public async Task ProcessedFileIsLeftAsItIsWithNoRow()
+        {
+            using var folder = new TestFolder();
+            var processed = GoodsXml.Replace("FormatVersion=", "Processed=\"2026-12-01T10:00:00\" FormatVersion=");
+            File.WriteAllText(folder.File("goods.xml"), processed);
+
+            await TestFolder.RunUntil(CreateJob(folder), log => log.Contains("Загрузка 1C данных завершена"));
+
+            Assert.Equal(processed, File.ReadAllText(folder.File("goods.xml")));
+            Assert.Empty(folder.Storage.Db.Table<OneCExport>().ToList());
+            Assert.StartsWith("Начало загрузки", File.ReadAllText(folder.File("_goods.err")));
         }
 
         private static bool IsLocked(string path)

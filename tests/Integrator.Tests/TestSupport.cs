@@ -55,18 +55,24 @@ namespace Integrator.Tests
         }
 
         /// <summary>
-        /// Starts the job, waits until the condition holds (or 20 s pass), then stops it and awaits
-        /// Stop(). Returns the lines the job logged, errors marked with "!".
+        /// Starts the job, waits until the condition on its log holds (or the time passes), then
+        /// stops it and awaits Stop(). The log holds the lines the job logged, errors marked "!".
         /// </summary>
-        public static async Task<List<string>> RunUntil(IJob job, Func<bool> condition)
+        public static async Task<List<string>> RunUntil(IJob job, Func<List<string>, bool> condition, double seconds = 20)
         {
             var log = new List<string>();
             job.LogNormal += m => { lock (log) log.Add(m); };
             job.LogError += m => { lock (log) log.Add("!" + m); };
             job.Start();
-            var deadline = DateTime.UtcNow.AddSeconds(20);
-            while (!condition() && DateTime.UtcNow < deadline)
+            var deadline = DateTime.UtcNow.AddSeconds(seconds);
+            while (DateTime.UtcNow < deadline)
+            {
+                lock (log)
+                    if (condition(log))
+                        break;
                 await Task.Delay(50);
+            }
+
             await job.Stop();
             lock (log) return new List<string>(log);
         }

@@ -118,7 +118,7 @@ namespace Integrator.Services.Exchange.OneC.DbToServer
                         }
                         else
                         {
-                            LogError($"Ошибка отправки 1С данных на сервер: ошибка авторизации: {e.StatusCode}, {e.ResponsePhrase}");
+                            LogError($"Ошибка отправки 1С данных на сервер: {e.StatusCode}, {e.ResponsePhrase}");
                         }
 
                         // Any other API status ends the current batch and waits longer before the

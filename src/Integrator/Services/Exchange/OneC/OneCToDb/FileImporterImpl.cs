@@ -77,9 +77,12 @@ namespace Integrator.Services.Exchange.OneC.OneCToDb
                         var contentWithXmlns = ImportData.SetXmlns(content, OneCProtocolVersion.V31);
                         var report = XmlSerializer.XmlDeserialize<ExportData>(contentWithXmlns);
                         // A file that already carries a processed timestamp is skipped and not
-                        // rewritten; its error log is not disposed on this path.
+                        // rewritten; its error log is closed here, as no report holds it.
                         if (report.Processed.IsNotNullNorEmpty())
+                        {
+                            errorLog.Dispose();
                             continue;
+                        }
                         reports.Add(new OpenedReport(item.Path, item.Stream, report, errorLog));
                     }
                     catch (System.Xml.XmlException e)
