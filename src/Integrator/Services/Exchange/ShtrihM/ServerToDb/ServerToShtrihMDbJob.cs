@@ -166,8 +166,8 @@ namespace Integrator.Services.Exchange.ShtrihM.ServerToDb
 
 		private bool IsAfterInitialLoadDate(ShtrihMImportTransaction import)
 		{
-			if (_integrationSettings.InitialLoadDate != null)
-				return (DateTimeOffset?) _integrationSettings.InitialLoadDate <= import.DateTime;
+			if (_integrationSettings.ShtrihM.InitialLoadDate != null)
+				return (DateTimeOffset?) _integrationSettings.ShtrihM.InitialLoadDate <= import.DateTime;
 			return true;
 		}
 
