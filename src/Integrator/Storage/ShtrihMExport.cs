@@ -1,21 +1,6 @@
-using System;
-using SQLite;
-
 namespace Integrator.Storage
 {
-    public class ShtrihMExport
+    public class ShtrihMExport : ExchangeRecord
     {
-        [PrimaryKey, AutoIncrement]
-        public int Id { get; set; }
-
-        public Guid Guid { get; set; }
-
-        public DateTime CreatedAt { get; set; }
-
-        public string Data { get; set; }
-
-        public bool IsSent { get; set; }
-
-        public DateTime? SentAt { get; set; }
     }
 }
