@@ -24,6 +24,9 @@ namespace Integrator.Tests
   </PriceList>
 </ExportData>";
 
+        // Logged once a pass has imported, rewritten and closed the files it found.
+        private const string PassDone = "Загрузка 1C данных завершена";
+
         // Built as SyncingViewModel builds it.
         private static OneCToDbJob CreateJob(TestFolder folder)
         {
@@ -42,7 +45,7 @@ namespace Integrator.Tests
             using var folder = new TestFolder();
             File.WriteAllText(folder.File("goods.xml"), GoodsXml);
 
-            await TestFolder.RunUntil(CreateJob(folder), _ => File.ReadAllText(folder.File("goods.xml")).Contains("Processed="));
+            await TestFolder.RunUntil(CreateJob(folder), log => log.Contains(PassDone));
 
             var row = Assert.Single(folder.Storage.Db.Table<OneCExport>().ToList());
             Assert.False(row.IsSent);
@@ -61,7 +64,7 @@ namespace Integrator.Tests
             var broken = GoodsXml.Substring(0, GoodsXml.IndexOf("<Goods>"));
             File.WriteAllText(folder.File("goods"), broken);
 
-            await TestFolder.RunUntil(CreateJob(folder), _ => File.Exists(folder.File("_goods.err")) && !IsLocked(folder.File("_goods.err")));
+            await TestFolder.RunUntil(CreateJob(folder), log => log.Contains(PassDone));
 
             Assert.Empty(folder.Storage.Db.Table<OneCExport>().ToList());
             Assert.Contains("Нарушена структура xml-документа", File.ReadAllText(folder.File("_goods.err")));
@@ -75,23 +78,11 @@ namespace Integrator.Tests
             var processed = GoodsXml.Replace("FormatVersion=", "Processed=\"2026-12-01T10:00:00\" FormatVersion=");
             File.WriteAllText(folder.File("goods.xml"), processed);
 
-            await TestFolder.RunUntil(CreateJob(folder), log => log.Contains("Загрузка 1C данных завершена"));
+            await TestFolder.RunUntil(CreateJob(folder), log => log.Contains(PassDone));
 
             Assert.Equal(processed, File.ReadAllText(folder.File("goods.xml")));
             Assert.Empty(folder.Storage.Db.Table<OneCExport>().ToList());
             Assert.StartsWith("Начало загрузки", File.ReadAllText(folder.File("_goods.err")));
-        }
-
-        private static bool IsLocked(string path)
-        {
-            try
-            {
-                using (new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.None)) return false;
-            }
-            catch (IOException)
-            {
-                return true;
-            }
         }
     }
 }
