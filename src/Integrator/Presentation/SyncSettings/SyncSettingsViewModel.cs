@@ -262,8 +262,9 @@ namespace Integrator.Presentation.SyncSettings
 
         private void SaveImpl()
         {
-            // Only the 1C fields are required here, even when the ШТРИХ-М exchange is selected.
-            if (string.IsNullOrEmpty(FolderPath.Value) || string.IsNullOrEmpty(ImportFileName.Value) || string.IsNullOrEmpty(ExportFileName.Value))
+            // The 1C fields are required only when the 1C exchange is selected.
+            if (SelectedExportType.Value != Integrator.Settings.ExchangeTypes.ShtrihM
+                && (string.IsNullOrEmpty(FolderPath.Value) || string.IsNullOrEmpty(ImportFileName.Value) || string.IsNullOrEmpty(ExportFileName.Value)))
             {
                 _appShell.Notify("Заполните все поля");
                 return;
