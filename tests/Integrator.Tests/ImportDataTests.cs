@@ -28,7 +28,7 @@ namespace Integrator.Tests
 
             Assert.DoesNotContain("SerialNumber", result);
             Assert.Contains("UUID=\"a&#x1D;b\"", result);
-            Assert.Equal(2, XmlSerializer.XmlDeserialize<ImportData>(result.Replace("&#x1D;", "")).SaleReports.Length);
+            Assert.Equal(2, XmlSerializer.XmlDeserialize<ImportData>(result).SaleReports.Length);
         }
 
         [Fact]
@@ -43,10 +43,10 @@ namespace Integrator.Tests
         {
             Assert.Same(Xml, ImportData.FilterOldReports(Xml, null));
 
-            var kept = XmlSerializer.XmlDeserialize<ImportData>(ImportData.FilterOldReports(Xml.Replace("&#x1D;", ""), new DateTime(2026, 12, 1)));
+            var kept = XmlSerializer.XmlDeserialize<ImportData>(ImportData.FilterOldReports(Xml, new DateTime(2026, 12, 1)));
             Assert.Equal(2u, Assert.Single(kept.SaleReports).ShiftNumber);
 
-            Assert.Null(ImportData.FilterOldReports(Xml.Replace("&#x1D;", ""), new DateTime(2026, 12, 2)));
+            Assert.Null(ImportData.FilterOldReports(Xml, new DateTime(2026, 12, 2)));
         }
     }
 }

@@ -132,25 +132,29 @@ namespace Integrator.Tests
         };
 
         [Fact]
-        public async Task DbToOneCWritesTheImportIntoTheReportFile()
+        public async Task ImportFromTheServerIsWrittenIntoTheReportFileWithItsExciseStamps()
         {
             using var folder = new TestFolder();
+            await folder.StartServer();
             var settings = DbToOneCSettings(folder);
-            folder.Storage.Db.Insert(new OneCImport
-            {
-                Guid = First,
-                Data = XmlSerializer.XmlSerialize(Report("K1", "2026-11-30T09:00:00", "2026-12-01T09:00:00"))
-            });
+            const string stamp = "0104600000000001215\u001Dabc";
+            var data = Report("K1", "2026-11-30T09:00:00", "2026-12-01T09:00:00");
+            data.SaleReports[1].Checks = new[] { new ImportDataSaleReportCheck { Goods = new[] { new ImportDataSaleReportCheckGood { Code = "1", ExciseStamps = new[] { stamp } } } } };
+            OfferImport(folder, First, "2026-12-01T10:00:00+00:00", data);
 
-            await TestFolder.RunUntil(new DbToOneCJob(settings, folder.Storage), _ => folder.Storage.Db.Table<OneCImport>().Single().IsSent);
+            await RunUntilRows(folder, settings, rows => rows.Length > 0);
+            var log = await TestFolder.RunUntil(new DbToOneCJob(settings, folder.Storage), l => l.Any(x => x.StartsWith("Данные о смене") || x.StartsWith("!")));
 
+            Assert.DoesNotContain(log, x => x.StartsWith("!"));
             var path = folder.File(settings.GetImportFileName());
             var text = File.ReadAllText(path, Encoding.UTF8);
             Assert.Contains("FormatVersion=\"4000\"", text);
             Assert.Contains("http://www.1c.ru/EquipmentService/4.0.0.0", text);
             Assert.DoesNotContain("K1", text);
             var written = XmlSerializer.XmlDeserialize<ImportData>(ImportData.SetXmlns(text, OneCProtocolVersion.V31));
-            Assert.Equal("2026-12-01T09:00:00", Assert.Single(written.SaleReports).OpeningDate);
+            var report = Assert.Single(written.SaleReports);
+            Assert.Equal("2026-12-01T09:00:00", report.OpeningDate);
+            Assert.Equal(stamp, report.Checks.Single().Goods.Single().ExciseStamps.Single());
             Assert.NotNull(folder.Storage.Db.Table<OneCImport>().Single().SentAt);
         }
 

@@ -8,13 +8,16 @@ namespace Integrator.Utils
     public static class XmlSerializer
     {
         /// <summary>
-        /// The declaration says utf-8, since the text is written to UTF-8 files.
+        /// The declaration says utf-8, since the text is written to UTF-8 files. Characters that
+        /// XML does not allow, such as the group separator of marking codes, are written as
+        /// character references (&amp;#x1D;), and XmlDeserialize reads them back.
         /// </summary>
         public static string XmlSerialize(object value)
         {
             using (var writer = new Utf8StringWriter())
             {
-                new System.Xml.Serialization.XmlSerializer(value.GetType()).Serialize(writer, value);
+                using (var xmlWriter = XmlWriter.Create(writer, new XmlWriterSettings { Indent = true, CheckCharacters = false }))
+                    new System.Xml.Serialization.XmlSerializer(value.GetType()).Serialize(xmlWriter, value);
                 return writer.ToString();
             }
         }
@@ -28,7 +31,7 @@ namespace Integrator.Utils
             {
                 try
                 {
-                    return (T)new System.Xml.Serialization.XmlSerializer(typeof(T)).Deserialize(reader);
+                    return (T)new System.Xml.Serialization.XmlSerializer(typeof(T)).Deserialize(XmlReader.Create(reader, new XmlReaderSettings { CheckCharacters = false }));
                 }
                 catch (InvalidOperationException e) when (e.InnerException is XmlException xmlException)
                 {

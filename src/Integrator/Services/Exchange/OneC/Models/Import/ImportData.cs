@@ -262,10 +262,7 @@ namespace Integrator.Services.Exchange.OneC.Models.Import
         public string TaxRate { get; set; }
         [XmlAttribute]
         public int PaymentMethod { get; set; }
-        /// <summary>
-        /// Not written as XML by the serializer.
-        /// </summary>
-        [XmlIgnore]
+        [XmlArrayItem("ExciseStamp", IsNullable = false)]
         public string[] ExciseStamps { get; set; }
 
         [XmlAttribute]
