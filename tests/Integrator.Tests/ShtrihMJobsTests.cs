@@ -172,12 +172,16 @@ namespace Integrator.Tests
         {
             using var folder = new TestFolder();
             folder.Storage.Db.InsertAll(new[] { Stored(1), Stored(2, "6"), Stored(3) });
+            // The pass that logs a written group runs to its end before Stop returns.
+            Func<System.Collections.Generic.List<string>, bool> written = l => l.Any(x => x.StartsWith("Выгружено") || x.StartsWith("!"));
 
-            await RunDbToShtrihM(folder, ShtrihExchangeModes.OnDataAvailable, _ => folder.Storage.Db.Find<ShtrihMCursor>("__OnDemand__")?.LastTransactionId == 2);
+            await RunDbToShtrihM(folder, ShtrihExchangeModes.OnDataAvailable, written);
+            folder.Storage.Db.Insert(Stored(4, "6"));
+            await RunDbToShtrihM(folder, ShtrihExchangeModes.OnDataAvailable, written);
 
             Assert.Equal(new[] { "#", "0", "1", Line(1), Line(3) }, File.ReadAllLines(folder.File("5.rep"), Cp1251));
-            Assert.Equal(new[] { "#", "0", "2", Line(2) }, File.ReadAllLines(folder.File("6.rep"), Cp1251));
-            Assert.Single(folder.Storage.Db.Table<ShtrihMCursor>().ToList());
+            Assert.Equal(new[] { "#", "0", "2", Line(2), Line(4) }, File.ReadAllLines(folder.File("6.rep"), Cp1251));
+            Assert.Equal(4, Assert.Single(folder.Storage.Db.Table<ShtrihMCursor>().ToList()).LastTransactionId);
         }
     }
 }

@@ -221,9 +221,11 @@ namespace Integrator.Services.Exchange.ShtrihM.DbToShtrihM
 
                     WriteToFile(writer, dataToSend);
 
-                    // The cursor is saved after each device group. If a later group fails, the
-                    // groups already written are not exported again.
-                    SaveCursor(deviceNumber, dataToSend.Last().Id, lastReportId);
+                    // The cursor is saved after each device group, at the highest Id written so
+                    // far, so it never moves back. If a later group fails, the groups already
+                    // written are not exported again.
+                    lastTransactionId = Math.Max(lastTransactionId, dataToSend.Last().Id);
+                    SaveCursor(deviceNumber, lastTransactionId, lastReportId);
 
                     _log.Debug($"Выгружено {dataToSend.Length} транзакций для устройства {groupDeviceNumber}");
                     LogNormal($"Выгружено {dataToSend.Length} транзакций для устройства {groupDeviceNumber}");
