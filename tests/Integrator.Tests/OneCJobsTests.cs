@@ -70,6 +70,22 @@ namespace Integrator.Tests
             Assert.False(folder.Storage.Db.Table<OneCExport>().Single().IsSent);
         }
 
+        [Fact]
+        public async Task DbToServerMarksExportsTheServerRejectsSoNewerOnesGoOut()
+        {
+            using var folder = new TestFolder();
+            await folder.StartServer();
+            // The stand-in answers 400 to a body that is no JSON object.
+            folder.Storage.Db.InsertAll(Enumerable.Range(0, 5).Select(_ => new OneCExport { Guid = Guid.NewGuid(), CreatedAt = DateTime.Now, Data = "[]" }));
+            var newer = new OneCExport { Guid = Guid.NewGuid(), CreatedAt = DateTime.Now, Data = "{}" };
+            folder.Storage.Db.Insert(newer);
+
+            await TestFolder.RunUntil(new DbToServerJob(folder.AppSettings, folder.Login, folder.Storage), l => l.Count(x => x.StartsWith("!Отправка")) == 5);
+            await TestFolder.RunUntil(new DbToServerJob(folder.AppSettings, folder.Login, folder.Storage), _ => folder.Storage.Db.Find<OneCExport>(newer.Id).IsSent);
+
+            Assert.True(File.Exists(Path.Combine(folder.ServerData, "received", "kkmoffline", newer.Guid + ".json")));
+        }
+
         private static ServerToDbJob ServerToDb(TestFolder folder, IntegrationSettings settings) =>
             new ServerToDbJob(folder.AppSettings, folder.Login, settings, folder.Storage, new AppSettingsManager(folder.File("settings")));
 

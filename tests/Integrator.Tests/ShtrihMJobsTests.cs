@@ -70,6 +70,22 @@ namespace Integrator.Tests
                 Assert.Equal(row.Data, File.ReadAllText(Path.Combine(folder.ServerData, "received", "shtrih", row.Guid + ".json")));
         }
 
+        [Fact]
+        public async Task DbToServerMarksExportsTheServerRejectsSoNewerOnesGoOut()
+        {
+            using var folder = new TestFolder();
+            await folder.StartServer();
+            // The stand-in answers 400 to a body that is no JSON object.
+            folder.Storage.Db.InsertAll(Enumerable.Range(0, 5).Select(_ => new ShtrihMExport { Guid = Guid.NewGuid(), CreatedAt = DateTime.Now, Data = "[]" }));
+            var newer = new ShtrihMExport { Guid = Guid.NewGuid(), CreatedAt = DateTime.Now, Data = "{}" };
+            folder.Storage.Db.Insert(newer);
+
+            await TestFolder.RunUntil(new ShtrihMDbToServerJob(folder.AppSettings, folder.Login, folder.Storage), l => l.Count(x => x.StartsWith("!Отправка")) == 5);
+            await TestFolder.RunUntil(new ShtrihMDbToServerJob(folder.AppSettings, folder.Login, folder.Storage), _ => folder.Storage.Db.Find<ShtrihMExport>(newer.Id).IsSent);
+
+            Assert.True(File.Exists(Path.Combine(folder.ServerData, "received", "shtrih", newer.Guid + ".json")));
+        }
+
         private static ShtrihMImportTransaction Transaction(long id, string date) => new ShtrihMImportTransaction
         {
             Id = id, DeviceNumber = "5", TransactionId = 1000 + id, DateTime = DateTimeOffset.Parse(date), Type = 11, DocumentNumber = id

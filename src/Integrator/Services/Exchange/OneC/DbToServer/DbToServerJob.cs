@@ -85,8 +85,10 @@ namespace Integrator.Services.Exchange.OneC.DbToServer
                         {
                             try
                             {
-                                // An export is marked sent only after the upload succeeds; on any
-                                // other failure it stays unsent and is retried in a later pass.
+                                // An export is marked sent after the upload succeeds, or once the
+                                // server rejects it as a bad request (400), so it no longer holds the
+                                // queue; on any other failure it stays unsent and is retried in a
+                                // later pass.
                                 await _api.SendData(_loginSettings.GetKey(), export.Guid, export.Data, cancellationToken).ConfigureAwait(false);
                                 SaveDataAsSent(export);
 
@@ -97,6 +99,7 @@ namespace Integrator.Services.Exchange.OneC.DbToServer
                             {
                                 _log.Error(e, $"Отправка 1С данных {export.Id}({export.Guid}) от {export.CreatedAt} завершилась ошибкой");
                                 LogError($"Отправка 1С данных {export.Id}({export.Guid}) от {export.CreatedAt} завершилась ошибкой");
+                                SaveDataAsSent(export);
                             }
                         }
 

@@ -93,9 +93,10 @@ namespace Integrator.Services.Exchange.ShtrihM.DbToServer
                         {
                             try
                             {
-                                // An export is marked as sent only after the upload returns, so a
-                                // failure before this point leaves it unsent and it is retried on
-                                // a later pass.
+                                // An export is marked as sent after the upload returns, or once the
+                                // server rejects it as a bad request (400), so it no longer holds
+                                // the queue; any other failure leaves it unsent and it is retried
+                                // on a later pass.
                                 await _api.SendDataShtrihM(_loginSettings.GetKey(), export.Guid, export.Data, cancellationToken).ConfigureAwait(false);
 
                                 SaveDataAsSent(export);
@@ -107,6 +108,7 @@ namespace Integrator.Services.Exchange.ShtrihM.DbToServer
                             {
                                 _log.Error(e, $"Отправка 1С данных {export.Id}({export.Guid}) от {export.CreatedAt} завершилась ошибкой");
                                 LogError($"Отправка 1С данных {export.Id}({export.Guid}) от {export.CreatedAt} завершилась ошибкой");
+                                SaveDataAsSent(export);
                             }
                         }
 
