@@ -165,9 +165,13 @@ namespace Integrator.Tests
             using var folder = new TestFolder();
             folder.Storage.Db.InsertAll(new[] { Stored(1), Stored(2), Stored(3, "6") });
             File.WriteAllText(folder.File("5.flr"), "n", Cp1251);
+            // A range that matches nothing is answered with an empty report.
+            File.WriteAllText(folder.File("7.flr"), "c\r\n1;4", Cp1251);
 
-            await RunDbToShtrihM(folder, ShtrihExchangeModes.OnFlagFile, _ => !File.Exists(folder.File("5.flr")));
+            await RunDbToShtrihM(folder, ShtrihExchangeModes.OnFlagFile, _ => !File.Exists(folder.File("5.flr")) && !File.Exists(folder.File("7.flr")));
             Assert.Equal(new[] { "#", "0", "1", Line(1), Line(2) }, File.ReadAllLines(folder.File("5.rep"), Cp1251));
+            Assert.False(File.Exists(folder.File("7.flr")));
+            Assert.Equal(new[] { "#", "0", "1" }, File.ReadAllLines(folder.File("7.rep"), Cp1251));
             var cursor = folder.Storage.Db.Find<ShtrihMCursor>("5");
             Assert.Equal((2L, 1), (cursor.LastTransactionId, cursor.LastReportId));
 

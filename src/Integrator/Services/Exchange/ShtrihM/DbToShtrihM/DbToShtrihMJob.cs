@@ -174,10 +174,11 @@ namespace Integrator.Services.Exchange.ShtrihM.DbToShtrihM
                     }
 
                     ShtrihMImport[] transactions = LoadTransactions(deviceNumber, lastTransactionId, query);
-                    // When nothing matches, the flag is not deleted and is checked again on the
-                    // next pass. The report header that was just written is kept, but the cursor
-                    // is not saved.
-                    if (transactions.Length == 0)
+                    // When nothing new matches an n query, the flag is not deleted and is checked
+                    // again on the next pass. The report header that was just written is kept, but
+                    // the cursor is not saved. A range query is answered even when nothing
+                    // matches, as the report it leaves would refuse it on the next pass.
+                    if (transactions.Length == 0 && query.Type == QueryType.n)
                         continue;
 
                     WriteToFile(writer, transactions);
@@ -268,8 +269,8 @@ namespace Integrator.Services.Exchange.ShtrihM.DbToShtrihM
         }
 
         /// <summary>
-        /// Runs only when at least one transaction was written. A failed delete is only logged, so
-        /// the same flag is acted on again in the next pass.
+        /// Runs once the query is answered. A failed delete is only logged, so the same flag is
+        /// acted on again in the next pass.
         /// </summary>
         private void DeleteFileFlagIfNecessary(string fileFlagPath, string deviceNumber)
         {
