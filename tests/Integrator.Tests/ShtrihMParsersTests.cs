@@ -112,6 +112,16 @@ namespace Integrator.Tests
         }
 
         [Fact]
+        public void AnEmptyPaymentSubjectTypeTakesItsDefault()
+        {
+            var (catalog, log) = Parse("##@@&&1", "#", "104;;Чай;;1;;;0;;;0;;;;;0;1" + new string(';', 12) + "шт");
+
+            var product = Assert.Single(catalog.Products);
+            Assert.Equal((1, "шт"), (product.PaymentSubjectType, product.UnitOfMeasurement));
+            Assert.Empty(log);
+        }
+
+        [Fact]
         public void UnparsableFieldsDropTheLine()
         {
             var (catalog, log) = Parse("##@@&&1", "#",

@@ -400,9 +400,9 @@ namespace App.GoodsUploading.Exchange.ShtrihM
             // Признак предмета расчета БЗ 42 с III числовой [25]
             // Признак предмета расчета (подробности читайте в документации на Систему-7).
             byte paymentSubjectType = 1;
-            // Fields 25, 27 and 28 are optional; short lines fall back to 1 for payment subject
-            // type and empty strings for mark type and unit.
-            if (parts.Length >= 26)
+            // Fields 25, 27 and 28 are optional; short lines, or an empty field 25, fall back to 1
+            // for payment subject type and empty strings for mark type and unit.
+            if (parts.Length >= 26 && parts[25].IsNotNullNorEmpty())
             {
                 if (!byte.TryParse(parts[25], out paymentSubjectType))
                 {
