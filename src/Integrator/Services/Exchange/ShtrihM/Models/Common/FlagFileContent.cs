@@ -44,10 +44,12 @@ namespace Integrator.Services.Exchange.ShtrihM.Models.Common
                 return; // файлы с пустым содержимым считаются служебными и игнорируются
 
             string[] contentArray = _readFlagFileAsStringArray(flagFile);
+            // An empty file has no lines; it is checked as one empty first line.
+            string firstLine = contentArray.FirstOrDefault() ?? string.Empty;
 
             OutgoingDataCount outgoingDataCount;
 
-            if (OutgoingDataCount.TryParse(contentArray[0], out outgoingDataCount)) // здесь два варианта, первый
+            if (OutgoingDataCount.TryParse(firstLine, out outgoingDataCount)) // здесь два варианта, первый
             {
                 // Each configured template needs one announced command, so any difference rejects
                 // the file.
@@ -55,7 +57,7 @@ namespace Integrator.Services.Exchange.ShtrihM.Models.Common
                     throw new FlagFileFormatViolationException(
                         $"Commands count <> shablons count in {flagFile}, shablons count {gbLContext.Shablons.Count}, commands count {outgoingDataCount.Commands}");
             }
-            else if (!ProcessingInstrResult.IsOk(contentArray[0], gbLContext)) // и второй варианты
+            else if (!ProcessingInstrResult.IsOk(firstLine, gbLContext)) // и второй варианты
                 throw new FlagFileFormatViolationException(
                             $"Flag file {flagFile} format not matched to outgoing data count or processing result definitions");
         }

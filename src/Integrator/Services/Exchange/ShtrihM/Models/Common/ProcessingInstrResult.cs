@@ -1,5 +1,6 @@
 using System.Text.RegularExpressions;
 using System;
+using System.Linq;
 using Integrator.Services.Exchange.ShtrihM.Common;
 
 namespace Integrator.Services.Exchange.ShtrihM.Models.Common
@@ -34,13 +35,13 @@ namespace Integrator.Services.Exchange.ShtrihM.Models.Common
                 if (string.Empty.Equals(firstLine)) // только в случае пустого флаг-файла
                     return ret;
 
-                // Split keeps the opening brackets: "[a][b][c]" gives "[a", "[b", "[c" and a
-                // trailing empty part.
-                var parStrs = firstLine.Split(']');
+                // The outer brackets are cut off before the split: "[a][b][c]" gives "a", "b", "c".
+                // Parts the line does not hold stay null.
+                var parStrs = firstLine.Substring(1, firstLine.Length - 2).Split(new[] { "][" }, StringSplitOptions.None);
 
                 ret.DateTime = parStrs[0];
-                ret.FileId = parStrs[1];
-                ret.ProcessingResultCode = parStrs[2];
+                ret.FileId = parStrs.ElementAtOrDefault(1);
+                ret.ProcessingResultCode = parStrs.ElementAtOrDefault(2);
 
                 return ret;
             }
