@@ -24,6 +24,7 @@ public class FolderOpenDialog
                 FolderPath = _dialog.SelectedPath;
                 break;
             default:
+                _dialog.Dispose();
                 return false;
         }
 

@@ -34,7 +34,7 @@ namespace Integrator
             var item = ToolStripMenuItemWithHandler("Открыть", (o, e) => { OpenWindow(); });
             notifyIcon.ContextMenuStrip.Items.Add(item);
 
-            var closeItem = ToolStripMenuItemWithHandler("Закрыть", (o, e) => { Application.Current.Shutdown(); });
+            var closeItem = ToolStripMenuItemWithHandler("Закрыть", (o, e) => { notifyIcon.Dispose(); Application.Current.Shutdown(); });
             notifyIcon.ContextMenuStrip.Items.Add(closeItem);
 
             // Named for double click but bound to single click; only the left button opens the

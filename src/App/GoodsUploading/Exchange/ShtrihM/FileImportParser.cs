@@ -239,7 +239,7 @@ namespace App.GoodsUploading.Exchange.ShtrihM
 
             var lastNonEmptyLine = stream
                 .ReadToEnd()
-                .Split(new[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries)
+                .Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries)
                 .LastOrDefault();
 
             // The reader keeps its own buffer; seeking the base stream alone does not reset it.

@@ -116,9 +116,8 @@ namespace Integrator.Services.Exchange.OneC.DbToOneC
                         } else
                         {
 
-                            // Logs from the unfiltered data, so reports dropped by the cutoff are
-                            // still listed here.
-                            var data = XmlSerializer.XmlDeserialize<ImportData>(dataToWrite);
+                            // Logs from the filtered data, so only the reports written are listed.
+                            var data = XmlSerializer.XmlDeserialize<ImportData>(filteredData);
                             foreach (var report in data.SaleReports)
                             {
                                 var printedDate = report.GetPrettyOpeningDate();
