@@ -45,12 +45,12 @@ namespace Integrator.Services.Integrator
 			content.Headers.Add("X-ApiKey", apiKey);
 			// This call passes no cancellation token, so it cannot be cancelled from outside.
 			var response = await _client.PostAsync("login", content);
-			var content2 = await response.Content.ReadAsStringAsync();
+			var responseText = await response.Content.ReadAsStringAsync();
 
 			if (response.IsSuccessStatusCode)
-				return JsonSerializer.JsonDeserialize<LoginResponse>(content2);
+				return JsonSerializer.JsonDeserialize<LoginResponse>(responseText);
 			
-			throw new ApiRequestFailedException((int) response.StatusCode, response.ReasonPhrase, content2);
+			throw new ApiRequestFailedException((int) response.StatusCode, response.ReasonPhrase, responseText);
 		}
 
 		public async Task SendData(string apiKey, Guid requestId, string data, CancellationToken cancellationToken)
@@ -60,12 +60,12 @@ namespace Integrator.Services.Integrator
 			// The request id becomes the last path segment, so each export is posted to its own
 			// URL.
 			var response = await _client.PostAsync("kkmoffline/export/" + requestId, content, cancellationToken);
-			var content2 = await response.Content.ReadAsStringAsync();
+			var responseText = await response.Content.ReadAsStringAsync();
 
 			if (response.IsSuccessStatusCode)
 				return;
 
-			throw new ApiRequestFailedException((int) response.StatusCode, response.ReasonPhrase, content2);
+			throw new ApiRequestFailedException((int) response.StatusCode, response.ReasonPhrase, responseText);
 		}
 
 		public async Task SendDataShtrihM(string apiKey, Guid requestId, string data, CancellationToken cancellationToken)
@@ -73,12 +73,12 @@ namespace Integrator.Services.Integrator
 			var content = new StringContent(data, System.Text.Encoding.UTF8, "application/json");
 			content.Headers.Add("X-ApiKey", apiKey);
 			var response = await _client.PostAsync("shtrih/export/" + requestId, content, cancellationToken);
-			var content2 = await response.Content.ReadAsStringAsync();
+			var responseText = await response.Content.ReadAsStringAsync();
 
 			if (response.IsSuccessStatusCode)
 				return;
 
-			throw new ApiRequestFailedException((int)response.StatusCode, response.ReasonPhrase, content2);
+			throw new ApiRequestFailedException((int)response.StatusCode, response.ReasonPhrase, responseText);
 		}
 
 		/// <summary>
@@ -95,15 +95,15 @@ namespace Integrator.Services.Integrator
 			var content = new StringContent(JsonSerializer.JsonSerialize(data), System.Text.Encoding.UTF8, "application/json");
 			content.Headers.Add("X-ApiKey", apiKey);
 			var response = await _client.PostAsync("kkmoffline/import/", content, cancellationToken);
-			var content2 = await response.Content.ReadAsStringAsync();
+			var responseText = await response.Content.ReadAsStringAsync();
 
 			if (response.IsSuccessStatusCode)
 			{
-				var resData = JsonSerializer.JsonDeserialize<ImportResponse>(content2);
+				var resData = JsonSerializer.JsonDeserialize<ImportResponse>(responseText);
 				return (resData.Id, resData.Data);
 			}
 
-			throw new ApiRequestFailedException((int)response.StatusCode, response.ReasonPhrase, content2);
+			throw new ApiRequestFailedException((int)response.StatusCode, response.ReasonPhrase, responseText);
 		}
 
 		public async Task<ShtrihMImportResponse> LoadDataShtrihM(string apiKey, long lastId, CancellationToken cancellationToken)
@@ -114,12 +114,12 @@ namespace Integrator.Services.Integrator
 			content.Headers.Add("X-ApiKey", apiKey);
 			// lastId is the highest id already stored, or zero when nothing is known yet.
 			var response = await _client.PostAsync("shtrih/import/" + lastId, content, cancellationToken);
-			var content2 = await response.Content.ReadAsStringAsync();
+			var responseText = await response.Content.ReadAsStringAsync();
 
 			if (response.IsSuccessStatusCode)
-				return JsonSerializer.JsonDeserialize<ShtrihMImportResponse>(content2);
+				return JsonSerializer.JsonDeserialize<ShtrihMImportResponse>(responseText);
 
-			throw new ApiRequestFailedException((int)response.StatusCode, response.ReasonPhrase, content2);
+			throw new ApiRequestFailedException((int)response.StatusCode, response.ReasonPhrase, responseText);
 		}
 
 		/// <summary>
