@@ -105,7 +105,7 @@ namespace Integrator.Services.Exchange.OneC.DbToOneC
                         if (filteredData != null)
                         {
                             var dataToWriteWithVersion = ImportData.SetVersion(filteredData, _integrationSettings.ProtocolVersion);
-                            File.WriteAllText(filePath, dataToWriteWithVersion, FileImporterImpl._reportEncoding);
+                            File.WriteAllText(filePath, dataToWriteWithVersion, FileImporterImpl.ReportEncoding);
                         }
                         // Marked sent whether or not anything was written, so an import is written
                         // to the file at most once.
@@ -175,7 +175,7 @@ namespace Integrator.Services.Exchange.OneC.DbToOneC
                         // FileShare.None fails while another process holds the file open, and that
                         // failure is the lock check handled by the catch below.
                         using (var fs = new FileStream(filePath, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
-                        using (var reader = new StreamReader(fs, FileImporterImpl._reportEncoding))
+                        using (var reader = new StreamReader(fs, FileImporterImpl.ReportEncoding))
                         {
                             // Only the first 2048 characters are read, so the processed marker
                             // must appear near the start of the file; unread slots remain '\0' in

@@ -42,7 +42,7 @@ namespace Integrator.Services.Exchange.OneC.OneCToDb
 
     public class FileImporterImpl
     {
-        public static readonly Encoding _reportEncoding = Encoding.UTF8;
+        public static readonly Encoding ReportEncoding = Encoding.UTF8;
 
         private readonly Storage.Storage _storage;
         private readonly Logger _log = LogManager.GetCurrentClassLogger();
@@ -56,24 +56,23 @@ namespace Integrator.Services.Exchange.OneC.OneCToDb
         /// Imports accounting export files in path order, then overwrites each one that was read
         /// with a processed marker so it is skipped next time.
         /// </summary>
-        public void Import(List<OpenedFile> _toProcess)
+        public void Import(List<OpenedFile> toProcess)
         {
-            IImportManager _factImportManager;
-            _factImportManager = new ImportManager(_storage);
+            IImportManager importManager = new ImportManager(_storage);
             var reports = new List<OpenedReport>();
             try
             {
-                if (_toProcess.IsEmpty())
+                if (toProcess.IsEmpty())
                     return;
 
-                var sortedBy = _toProcess.OrderBy(x => x.Path);
+                var sortedBy = toProcess.OrderBy(x => x.Path);
                 foreach (var item in sortedBy)
                 {
-                    var errorLog = new ErrorLogWithProgress(new ErrorLog(item.Path, _reportEncoding, "_"));
+                    var errorLog = new ErrorLogWithProgress(new ErrorLog(item.Path, ReportEncoding, "_"));
                     try
                     {
                         errorLog.LogMessage($"Начало загрузки : {SystemTime.Now():dd.MM.yyyy HH:mm:ss}");
-                        var content = new StreamReader(item.Stream, _reportEncoding).ReadToEnd();
+                        var content = new StreamReader(item.Stream, ReportEncoding).ReadToEnd();
                         var contentWithXmlns = ImportData.SetXmlns(content, OneCProtocolVersion.V31);
                         var report = XmlSerializer.XmlDeserialize<ExportData>(contentWithXmlns);
                         // A file that already carries a processed timestamp is skipped and not
@@ -113,7 +112,7 @@ namespace Integrator.Services.Exchange.OneC.OneCToDb
                     var errorLog = item.ErrorLog;
                     try
                     {
-                        _factImportManager.Import(item.Report);
+                        importManager.Import(item.Report);
                         _log.Debug("Успешно загружен файл {0}".F(item.FilePath));
                     }
                     catch (System.Xml.XmlException e)
@@ -169,7 +168,7 @@ namespace Integrator.Services.Exchange.OneC.OneCToDb
 
         private void WriteProcessed(string filePath, string content)
 		{
-			using (var writer = new StreamWriter(filePath, false, _reportEncoding))
+			using (var writer = new StreamWriter(filePath, false, ReportEncoding))
 			{
 				writer.Write(content);
 				writer.Flush();
