@@ -68,8 +68,8 @@ namespace OneCIntegrator.Models.ShtrihM.Export {
         public Dictionary<string, string> Attributes { get; set; } = new Dictionary<string, string>();
         public string UnitOfMeasurement { get; set; }
 
-        public void Add(ShtrihMProductUnit attribute) {
-            Units.Add(attribute);
+        public void Add(ShtrihMProductUnit unit) {
+            Units.Add(unit);
         }
 
         /// <summary>

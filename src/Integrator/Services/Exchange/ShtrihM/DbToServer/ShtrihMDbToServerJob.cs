@@ -88,7 +88,7 @@ namespace Integrator.Services.Exchange.ShtrihM.DbToServer
                 {
                     try
                     {
-                        var exports = LoadOneCExports();
+                        var exports = LoadShtrihMExports();
                         foreach (var export in exports)
                         {
                             try
@@ -157,7 +157,7 @@ namespace Integrator.Services.Exchange.ShtrihM.DbToServer
 			}
 		}
 
-		private ShtrihMExport[] LoadOneCExports()
+		private ShtrihMExport[] LoadShtrihMExports()
 		{
 			lock (_storage)
 			{
