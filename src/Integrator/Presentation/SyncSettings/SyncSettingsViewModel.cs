@@ -125,13 +125,13 @@ namespace Integrator.Presentation.SyncSettings
 
             ShtrihImportFilePathVisible = new Observable<Visibility>(Visibility.Collapsed);
 
-            ShtrihImportMode.PropertyChanged += (o, e) => OnShtrihExportModeChanged();
+            ShtrihImportMode.PropertyChanged += (o, e) => OnShtrihImportModeChanged();
 
             // Runs once by hand because the stored values were set before any handler was
             // attached, so no change event fired for them.
             OnExportTypeChanged();
 
-            OnShtrihExportModeChanged();
+            OnShtrihImportModeChanged();
         }
 
         private void OnExportTypeChanged()
@@ -141,7 +141,7 @@ namespace Integrator.Presentation.SyncSettings
             ShtrihVisible.Value = SelectedExportType.Value == Integrator.Settings.ExchangeTypes.ShtrihM ? Visibility.Visible : Visibility.Collapsed;
         }
 
-        private void OnShtrihExportModeChanged()
+        private void OnShtrihImportModeChanged()
         {
             // Any mode other than OnFlagFile shows the import folder.
             ShtrihImportFolderVisible.Value = ShtrihImportMode.Value != ShtrihExchangeModes.OnFlagFile ? Visibility.Visible : Visibility.Collapsed;
@@ -199,15 +199,15 @@ namespace Integrator.Presentation.SyncSettings
 
         private void ShtrihChooseExportFileImpl()
         {
-            var folderDialog = new SaveFileDialog
+            var fileDialog = new SaveFileDialog
             {
                 Title = "Укажите путь к файлу справочника",
                 Filter = "Файл справочника (*.spr)|*.spr|Все файлы (*.*)|*.*"
             };
 
-            if (folderDialog.ShowDialog())
+            if (fileDialog.ShowDialog())
             {
-                ShtrihExportFilePath.Value = folderDialog.FileName;
+                ShtrihExportFilePath.Value = fileDialog.FileName;
             }
         }
 
@@ -218,15 +218,15 @@ namespace Integrator.Presentation.SyncSettings
 
         private void ShtrihChooseExportFlagFileImpl()
         {
-            var folderDialog = new SaveFileDialog
+            var fileDialog = new SaveFileDialog
             {
                 Title = "Укажите путь к файлу-флагу загрузки",
                 Filter = "Файл-флаг (*.flz)|*.flz|Все файлы (*.*)|*.*"
             };
 
-            if (folderDialog.ShowDialog())
+            if (fileDialog.ShowDialog())
             {
-                ShtrihExportFlagFilePath.Value = folderDialog.FileName;
+                ShtrihExportFlagFilePath.Value = fileDialog.FileName;
             }
         }
 
@@ -289,7 +289,7 @@ namespace Integrator.Presentation.SyncSettings
                 FolderPath = FolderPath,
                 ExportFileName = ExportFileName,
                 ImportFileName = ImportFileName,
-                ProtocolVersion = (OneCProtocolVersion)(ushort)SelectedProtocolVersion.Value,
+                ProtocolVersion = (OneCProtocolVersion)SelectedProtocolVersion.Value,
                 ShtrihM = new()
                 {
                     ExportFilePath = ShtrihExportFilePath,
