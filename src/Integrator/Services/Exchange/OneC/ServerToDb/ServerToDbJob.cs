@@ -210,7 +210,7 @@ namespace Integrator.Services.Exchange.OneC.ServerToDb
                 var importData = _storage.Db.Table<OneCImport>()
                     .OrderByDescending(x => x.Id)
                     .FirstOrDefault();
-                return importData == null ? null : (Guid?)importData.Guid;
+                return importData == null ? null : importData.Guid;
             }
 		}
 

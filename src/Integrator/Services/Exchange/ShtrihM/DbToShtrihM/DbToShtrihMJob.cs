@@ -237,7 +237,7 @@ namespace Integrator.Services.Exchange.ShtrihM.DbToShtrihM
         private void WriteToFile(ShtrihMReportWriter writer, ShtrihMImport[] transactions)
         {
             // если указан InitialLoadDate, будем пропускать транзакции до него
-            if (_settings.InitialLoadDate.HasValue == true)
+            if (_settings.InitialLoadDate.HasValue)
                 transactions = transactions.Where(x => x.DateTime >= _settings.InitialLoadDate.Value).ToArray();
 
             writer.WriteToFile(transactions);

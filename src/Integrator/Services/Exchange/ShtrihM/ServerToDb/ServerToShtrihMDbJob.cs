@@ -167,7 +167,7 @@ namespace Integrator.Services.Exchange.ShtrihM.ServerToDb
 		private bool IsAfterInitialLoadDate(ShtrihMImportTransaction import)
 		{
 			if (_integrationSettings.ShtrihM.InitialLoadDate != null)
-				return (DateTimeOffset?) _integrationSettings.ShtrihM.InitialLoadDate <= import.DateTime;
+				return _integrationSettings.ShtrihM.InitialLoadDate <= import.DateTime;
 			return true;
 		}
 

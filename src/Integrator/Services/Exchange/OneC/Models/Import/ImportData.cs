@@ -77,9 +77,7 @@ namespace Integrator.Services.Exchange.OneC.Models.Import
 
         public static string SetVersion(string xml, OneCProtocolVersion version)
         {
-            var versionValue = (ushort)version;
-
-            return SetVersion(xml, versionValue);
+            return SetVersion(xml, (ushort)version);
         }
 
         /// <summary>
@@ -115,8 +113,7 @@ namespace Integrator.Services.Exchange.OneC.Models.Import
         /// </summary>
         public static string SetXmlns(string xml, OneCProtocolVersion version)
         {
-            var versionValue = (int)version;
-            return ReplaceXmlns(xml, versionValue);
+            return ReplaceXmlns(xml, (int)version);
         }
 
         private static string ReplaceXmlns(string xml, int versionValue)
