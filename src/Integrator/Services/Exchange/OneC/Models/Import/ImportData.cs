@@ -72,7 +72,7 @@ namespace Integrator.Services.Exchange.OneC.Models.Import
         }
 
         [XmlAttribute, JsonIgnore]
-        public ushort FormatVersion { get; set; } = 3001;
+        public ushort FormatVersion { get; set; } = (ushort)OneCProtocolVersion.V31;
 
 
         public static string SetVersion(string xml, OneCProtocolVersion version)
