@@ -42,7 +42,7 @@ namespace Integrator.Services.Exchange.ShtrihM.Models.Import
             {
                 // A "c" block may be followed by a "d" line and a date block, which makes a
                 // combined document-number and date query.
-                FlagFileQuery query1 = ParseTwoInts(reader, QueryType.c);
+                FlagFileQuery numberQuery = ParseTwoInts(reader, QueryType.c);
 
                 // сцепим с датами
                 string dateOrNull = reader.ReadLine();
@@ -50,10 +50,10 @@ namespace Integrator.Services.Exchange.ShtrihM.Models.Import
                 // "d", only the document-number range is used and the rest of the file is ignored.
                 if (dateOrNull == null || !dateOrNull.Equals("d", StringComparison.OrdinalIgnoreCase))
                     // только по номерам документов
-                    return query1;
+                    return numberQuery;
 
-                FlagFileQuery query2 = ParseTwoDates(reader);
-                return new FlagFileQuery(QueryType.cd, query1.Param1Int, query1.Param2Int, query2.Param1Date, query2.Param2Date);
+                FlagFileQuery dateQuery = ParseTwoDates(reader);
+                return new FlagFileQuery(QueryType.cd, numberQuery.Param1Int, numberQuery.Param2Int, dateQuery.Param1Date, dateQuery.Param2Date);
             }
 
             if (firstLine.Equals("d", StringComparison.OrdinalIgnoreCase))
@@ -118,15 +118,15 @@ namespace Integrator.Services.Exchange.ShtrihM.Models.Import
                 return new FlagFileQuery(QueryType.d, date1.Date, date2.Date);
             }
 
-            string[] parts2 = thirdLine.Split(new[] { ";" }, StringSplitOptions.RemoveEmptyEntries);
-            if (parts2.Length < 2)
+            string[] timeParts = thirdLine.Split(new[] { ";" }, StringSplitOptions.RemoveEmptyEntries);
+            if (timeParts.Length < 2)
                 throw new FlagFileFormatViolationException("Третья строка блока не содержит два значения разделенных ;");
 
             // A date and its time are joined by position. Date 1 goes with time 1, for example
             // "01.02.2020 08:00:00".
-            if (!DateTime.TryParseExact(parts[0] + " " + parts2[0], "dd.MM.yyyy HH:mm:ss", CultureInfo.InvariantCulture, DateTimeStyles.AssumeLocal, out DateTime dateTime1))
+            if (!DateTime.TryParseExact(parts[0] + " " + timeParts[0], "dd.MM.yyyy HH:mm:ss", CultureInfo.InvariantCulture, DateTimeStyles.AssumeLocal, out DateTime dateTime1))
                 throw new FlagFileFormatViolationException("Не удалось разобрать первое значение в строке " + secondLine);
-            if (!DateTime.TryParseExact(parts[1] + " " + parts2[1], "dd.MM.yyyy HH:mm:ss", CultureInfo.InvariantCulture, DateTimeStyles.AssumeLocal, out DateTime dateTime2))
+            if (!DateTime.TryParseExact(parts[1] + " " + timeParts[1], "dd.MM.yyyy HH:mm:ss", CultureInfo.InvariantCulture, DateTimeStyles.AssumeLocal, out DateTime dateTime2))
                 throw new FlagFileFormatViolationException("Не удалось разобрать второе значение в строке " + secondLine);
 
             return new FlagFileQuery(QueryType.d, dateTime1, dateTime2);
