@@ -23,8 +23,8 @@ namespace Integrator.Services.Exchange.ShtrihM.ShtrihMToDb
 		private CancellationTokenSource _cancellationToken;
 		private Task _task;
 
-		public event Action<string> LogNormal = log_ => { };
-		public event Action<string> LogError = log_ => { };
+		public event Action<string> LogNormal = _ => { };
+		public event Action<string> LogError = _ => { };
 
 		public ShtrihMToDbJob(ShtrihMExchangeSettings settings, Storage.Storage storage)
 		{
