@@ -36,11 +36,11 @@ namespace Integrator.Services.Exchange.ShtrihM.Models.Common
         /// Throws FlagFileFormatViolationException when the first line is neither a command count
         /// matching the template count nor an accepted processing result.
         /// </summary>
-        public static void ValidateContent(string flagFile, IGlobalContext gbLContext)
+        public static void ValidateContent(string flagFile, IGlobalContext context)
         {
             // Empty files are skipped only while low validation is off; with it on they still go
             // through the checks below.
-            if (_isFlagFileContentEmpty(flagFile) && (!gbLContext.NeedLowFlagFileValidation))
+            if (_isFlagFileContentEmpty(flagFile) && (!context.NeedLowFlagFileValidation))
                 return; // файлы с пустым содержимым считаются служебными и игнорируются
 
             string[] contentArray = _readFlagFileAsStringArray(flagFile);
@@ -53,11 +53,11 @@ namespace Integrator.Services.Exchange.ShtrihM.Models.Common
             {
                 // Each configured template needs one announced command, so any difference rejects
                 // the file.
-                if (outgoingDataCount.Commands != gbLContext.Shablons.Count)
+                if (outgoingDataCount.Commands != context.Shablons.Count)
                     throw new FlagFileFormatViolationException(
-                        $"Commands count <> shablons count in {flagFile}, shablons count {gbLContext.Shablons.Count}, commands count {outgoingDataCount.Commands}");
+                        $"Commands count <> shablons count in {flagFile}, shablons count {context.Shablons.Count}, commands count {outgoingDataCount.Commands}");
             }
-            else if (!ProcessingInstrResult.IsOk(firstLine, gbLContext)) // и второй варианты
+            else if (!ProcessingInstrResult.IsOk(firstLine, context)) // и второй варианты
                 throw new FlagFileFormatViolationException(
                             $"Flag file {flagFile} format not matched to outgoing data count or processing result definitions");
         }

@@ -37,11 +37,11 @@ namespace Integrator.Services.Exchange.ShtrihM.Models.Common
 
                 // The outer brackets are cut off before the split: "[a][b][c]" gives "a", "b", "c".
                 // Parts the line does not hold stay null.
-                var parStrs = firstLine.Substring(1, firstLine.Length - 2).Split(new[] { "][" }, StringSplitOptions.None);
+                var parts = firstLine.Substring(1, firstLine.Length - 2).Split(new[] { "][" }, StringSplitOptions.None);
 
-                ret.DateTime = parStrs[0];
-                ret.FileId = parStrs.ElementAtOrDefault(1);
-                ret.ProcessingResultCode = parStrs.ElementAtOrDefault(2);
+                ret.DateTime = parts[0];
+                ret.FileId = parts.ElementAtOrDefault(1);
+                ret.ProcessingResultCode = parts.ElementAtOrDefault(2);
 
                 return ret;
             }
