@@ -37,9 +37,8 @@ namespace Integrator
             var closeItem = ToolStripMenuItemWithHandler("Закрыть", (o, e) => { notifyIcon.Dispose(); Application.Current.Shutdown(); });
             notifyIcon.ContextMenuStrip.Items.Add(closeItem);
 
-            // Named for double click but bound to single click; only the left button opens the
-            // window.
-            notifyIcon.MouseClick += new Forms.MouseEventHandler(notifyIcon_DoubleClick);
+            // A single click opens the window; only the left button does.
+            notifyIcon.MouseClick += new Forms.MouseEventHandler(notifyIcon_MouseClick);
 
             return notifyIcon;
         }
@@ -66,7 +65,7 @@ namespace Integrator
             return item;
         }
 
-        private void notifyIcon_DoubleClick(object sender, Forms.MouseEventArgs e)
+        private void notifyIcon_MouseClick(object sender, Forms.MouseEventArgs e)
         {
             if (e.Button != Forms.MouseButtons.Left)
                 return;
