@@ -22,7 +22,7 @@ namespace Integrator.Services.Exchange.OneC.DbToServer
         private readonly IntegrationApiGateway _api;
 
         private readonly Logger _log = LogManager.GetCurrentClassLogger();
-        private CancellationTokenSource _cancellationToken;
+        private CancellationTokenSource _cancellationTokenSource;
         private static readonly TimeSpan SendDelay = TimeSpan.FromSeconds(60);
         private static readonly TimeSpan SendErrorInterval = TimeSpan.FromSeconds(120);
         public event Action<string> LogNormal = a => { };
@@ -51,9 +51,9 @@ namespace Integrator.Services.Exchange.OneC.DbToServer
         {
             try
             {
-                using (_cancellationToken = new CancellationTokenSource())
+                using (_cancellationTokenSource = new CancellationTokenSource())
                 {
-                    await Task.Run(() => DoBeginImport(_cancellationToken.Token)).ConfigureAwait(false);
+                    await Task.Run(() => DoBeginImport(_cancellationTokenSource.Token)).ConfigureAwait(false);
                 }
             }
             catch (Exception ex)
@@ -64,7 +64,7 @@ namespace Integrator.Services.Exchange.OneC.DbToServer
             finally
             {
                 // Cleared so that Stop after the loop ends does not cancel a disposed source.
-                _cancellationToken = null;
+                _cancellationTokenSource = null;
             }
         }
 
@@ -180,7 +180,7 @@ namespace Integrator.Services.Exchange.OneC.DbToServer
         /// </summary>
         public Task Stop()
         {
-            _cancellationToken?.Cancel();
+            _cancellationTokenSource?.Cancel();
             return _task;
         }
     }

@@ -24,7 +24,7 @@ namespace Integrator.Services.Exchange.OneC.OneCToDb
 
         private readonly Logger _log = LogManager.GetCurrentClassLogger();
 
-        private CancellationTokenSource _cancellationToken;
+        private CancellationTokenSource _cancellationTokenSource;
         private Task _task;
 
         public OneCToDbJob(OneCExchangeSettings settings, FileImporterImpl importer)
@@ -44,9 +44,9 @@ namespace Integrator.Services.Exchange.OneC.OneCToDb
         {
             try
             {
-                using (_cancellationToken = new CancellationTokenSource())
+                using (_cancellationTokenSource = new CancellationTokenSource())
                 {
-                    await Task.Run(() => DoBeginImport(_cancellationToken.Token)).ConfigureAwait(false);
+                    await Task.Run(() => DoBeginImport(_cancellationTokenSource.Token)).ConfigureAwait(false);
                 }
             }
             catch (Exception e)
@@ -56,7 +56,7 @@ namespace Integrator.Services.Exchange.OneC.OneCToDb
             }
             finally
             {
-                _cancellationToken = null;
+                _cancellationTokenSource = null;
             }
         }
 
@@ -142,7 +142,7 @@ namespace Integrator.Services.Exchange.OneC.OneCToDb
 
         public Task Stop()
         {
-            _cancellationToken?.Cancel();
+            _cancellationTokenSource?.Cancel();
             return _task;
         }
     }

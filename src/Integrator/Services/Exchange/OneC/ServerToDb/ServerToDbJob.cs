@@ -42,7 +42,7 @@ namespace Integrator.Services.Exchange.OneC.ServerToDb
             _api = new IntegrationApiGateway(_settings.ApiUrl);
 		}
 
-		private CancellationTokenSource _cancellationToken;
+		private CancellationTokenSource _cancellationTokenSource;
         private Task _task;
 
 		public void Start()
@@ -56,9 +56,9 @@ namespace Integrator.Services.Exchange.OneC.ServerToDb
 		{
 			try
 			{
-				using (_cancellationToken = new CancellationTokenSource())
+				using (_cancellationTokenSource = new CancellationTokenSource())
 				{
-                    await Task.Run(() => DoBeginImport(_cancellationToken.Token)).ConfigureAwait(false);
+                    await Task.Run(() => DoBeginImport(_cancellationTokenSource.Token)).ConfigureAwait(false);
 				}
 			}
 			catch(Exception e)
@@ -68,7 +68,7 @@ namespace Integrator.Services.Exchange.OneC.ServerToDb
 			}
 			finally
 			{
-				_cancellationToken = null;
+				_cancellationTokenSource = null;
 			}
 		}
 
@@ -224,7 +224,7 @@ namespace Integrator.Services.Exchange.OneC.ServerToDb
 
 		public Task Stop()
 		{
-			_cancellationToken?.Cancel();
+			_cancellationTokenSource?.Cancel();
 			return _task;
 		}
 	}

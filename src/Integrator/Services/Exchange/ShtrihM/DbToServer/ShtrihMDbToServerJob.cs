@@ -41,7 +41,7 @@ namespace Integrator.Services.Exchange.ShtrihM.DbToServer
             _api = new IntegrationApiGateway(_settings.ApiUrl);
 		}
 
-		private CancellationTokenSource _cancellationToken;
+		private CancellationTokenSource _cancellationTokenSource;
         private Task _task;
 
 		public void Start()
@@ -60,11 +60,11 @@ namespace Integrator.Services.Exchange.ShtrihM.DbToServer
 			{
 				// The token source lives only while the loop runs; Stop before Start or after the
 				// loop ends finds it null and cancels nothing.
-				using (_cancellationToken = new CancellationTokenSource())
+				using (_cancellationTokenSource = new CancellationTokenSource())
 				{
                     // Task.Run moves the loop off the caller's context so the synchronous database
                     // calls inside do not block the starting thread.
-                    await Task.Run(() => DoBeginImport(_cancellationToken.Token)).ConfigureAwait(false);
+                    await Task.Run(() => DoBeginImport(_cancellationTokenSource.Token)).ConfigureAwait(false);
 				}
 			}
 			catch(Exception e)
@@ -74,7 +74,7 @@ namespace Integrator.Services.Exchange.ShtrihM.DbToServer
 			}
 			finally
 			{
-				_cancellationToken = null;
+				_cancellationTokenSource = null;
 			}
 		}
 
@@ -176,7 +176,7 @@ namespace Integrator.Services.Exchange.ShtrihM.DbToServer
 		/// </summary>
 		public Task Stop()
 		{
-			_cancellationToken?.Cancel();
+			_cancellationTokenSource?.Cancel();
 			return _task;
 		}
 	}

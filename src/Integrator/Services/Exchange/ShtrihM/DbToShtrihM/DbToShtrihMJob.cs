@@ -30,7 +30,7 @@ namespace Integrator.Services.Exchange.ShtrihM.DbToShtrihM
         private readonly ShtrihMIntegrationSettings _settings;
         private readonly global::Integrator.Storage.Storage _storage;
 
-        private CancellationTokenSource _cancellationToken;
+        private CancellationTokenSource _cancellationTokenSource;
         private Task _task;
 
         public event Action<string> LogNormal = _ => { };
@@ -64,9 +64,9 @@ namespace Integrator.Services.Exchange.ShtrihM.DbToShtrihM
             {
                 // The token source lives only while the loop runs. Stop called after the loop has
                 // finished finds it null and does nothing.
-                using (_cancellationToken = new CancellationTokenSource())
+                using (_cancellationTokenSource = new CancellationTokenSource())
                 {
-                    await Task.Run(() => DoBeginImport(_cancellationToken.Token)).ConfigureAwait(false);
+                    await Task.Run(() => DoBeginImport(_cancellationTokenSource.Token)).ConfigureAwait(false);
                 }
             }
             catch (Exception e)
@@ -78,7 +78,7 @@ namespace Integrator.Services.Exchange.ShtrihM.DbToShtrihM
             {
                 // Clears the field so that Stop never cancels a source that has already been
                 // disposed.
-                _cancellationToken = null;
+                _cancellationTokenSource = null;
             }
         }
 
@@ -426,7 +426,7 @@ namespace Integrator.Services.Exchange.ShtrihM.DbToShtrihM
 
         public Task Stop()
         {
-            _cancellationToken?.Cancel();
+            _cancellationTokenSource?.Cancel();
             return _task;
         }
     }

@@ -24,7 +24,7 @@ namespace Integrator.Services.Exchange.ShtrihM.ServerToDb
 		private readonly AppSettingsManager _settingsManager;
 		private readonly IntegrationApiGateway _api;
 
-		private CancellationTokenSource _cancellationToken;
+		private CancellationTokenSource _cancellationTokenSource;
 		private Task _task;
 
 		private static readonly TimeSpan LoadDelay = TimeSpan.FromSeconds(60);
@@ -57,9 +57,9 @@ namespace Integrator.Services.Exchange.ShtrihM.ServerToDb
 		{
 			try
 			{
-				using (_cancellationToken = new CancellationTokenSource())
+				using (_cancellationTokenSource = new CancellationTokenSource())
 				{
-					await Task.Run(() => DoBeginImport(_cancellationToken.Token))
+					await Task.Run(() => DoBeginImport(_cancellationTokenSource.Token))
 							  .ConfigureAwait(false);
 				}
 			}
@@ -70,7 +70,7 @@ namespace Integrator.Services.Exchange.ShtrihM.ServerToDb
 			}
 			finally
 			{
-				_cancellationToken = null;
+				_cancellationTokenSource = null;
 			}
 		}
 
@@ -216,7 +216,7 @@ namespace Integrator.Services.Exchange.ShtrihM.ServerToDb
 
 		public Task Stop()
 		{
-			_cancellationToken?.Cancel();
+			_cancellationTokenSource?.Cancel();
 
 			return _task;
 		}

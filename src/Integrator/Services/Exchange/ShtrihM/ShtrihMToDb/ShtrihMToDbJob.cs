@@ -20,7 +20,7 @@ namespace Integrator.Services.Exchange.ShtrihM.ShtrihMToDb
 		private readonly ShtrihMExchangeSettings _settings;
 		private readonly Storage.Storage _storage;
 
-		private CancellationTokenSource _cancellationToken;
+		private CancellationTokenSource _cancellationTokenSource;
 		private Task _task;
 
 		public event Action<string> LogNormal = _ => { };
@@ -46,9 +46,9 @@ namespace Integrator.Services.Exchange.ShtrihM.ShtrihMToDb
 			{
 				// The token source lives only while the loop runs; once it ends, Stop has nothing
 				// to cancel and just returns the task.
-				using (_cancellationToken = new CancellationTokenSource())
+				using (_cancellationTokenSource = new CancellationTokenSource())
 				{
-					await Task.Run(() => DoBeginImport(_cancellationToken.Token))
+					await Task.Run(() => DoBeginImport(_cancellationTokenSource.Token))
 							  .ConfigureAwait(false);
 				}
 			}
@@ -59,7 +59,7 @@ namespace Integrator.Services.Exchange.ShtrihM.ShtrihMToDb
 			}
 			finally
 			{
-				_cancellationToken = null;
+				_cancellationTokenSource = null;
 			}
 		}
 
@@ -200,7 +200,7 @@ namespace Integrator.Services.Exchange.ShtrihM.ShtrihMToDb
 
 		public Task Stop()
 		{
-			_cancellationToken?.Cancel();
+			_cancellationTokenSource?.Cancel();
 
 			return _task;
 		}
